@@ -1,4 +1,3 @@
-using DAO.Ehealth;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
@@ -9,10 +8,8 @@ using System.Reflection;
 using System.Xml;
 using Utility;
 using System.Windows.Forms;
-using Millennium.Utility.HttpSoapClient;
 using Utility.SoapClient;
 using Millennium.Queue.Consumer;
-using Beans.Commons;
 using System.Text;
 using DAO.Sylenor;
 
@@ -1228,6 +1225,7 @@ namespace DAO.Sylenor
                     if (idMwProfessionista != null)
                     {
                         professionistaUser = GetProfessionistaFromParamsByIdMw(gateParameters, millewin, idMwProfessionista);
+                        gateParameters.Parameter.Add(nomeChiaveUser, professionistaUser);
                     }
                 }
                 else

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Reflection;
 
 using Utility;
-using Utility.Tools;
+using static Utility.Tools;
 using System.Security.Cryptography.X509Certificates;
 using System.IO;
 
