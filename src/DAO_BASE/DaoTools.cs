@@ -120,7 +120,7 @@ namespace DAO.Sylenor
                     string stylesheetNamingConventionSeparatorNo = stylesheetNamingConventionSeparatorBase + toolbarPlatformProvidedDisplayOptionNo;
                     if (servizio == "SATPE")
                     {
-                        string classCodeForDispensingInvoiceNeeded = Utility.Tools.GetValue(xmlEndDoc, xmlEndDoc.DocumentElement + "/code/@code");
+                        string classCodeForDispensingInvoiceNeeded = Utility.Tools.GetValue(xmlEndDoc, "/*/*[local-name()='code']/@code");
                         stylesheetNamingConventionSeparatorYes = stylesheetNamingConventionSeparatorBase + classCodeForDispensingInvoiceNeeded + stylesheetNamingConventionSeparatorYes;
                         stylesheetNamingConventionSeparatorNo = stylesheetNamingConventionSeparatorBase + classCodeForDispensingInvoiceNeeded + stylesheetNamingConventionSeparatorNo;
                     }

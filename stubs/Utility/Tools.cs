@@ -182,11 +182,12 @@ namespace Utility
 
         private static XmlDocument Transform(XslCompiledTransform transform, XmlDocument inputXdom)
         {
-            using (StringWriter output = new StringWriter())
+            using (MemoryStream output = new MemoryStream())
             {
                 transform.Transform(inputXdom, null, output);
+                output.Position = 0;
                 XmlDocument outputXdom = new XmlDocument();
-                outputXdom.LoadXml(output.ToString());
+                outputXdom.Load(output);
                 return outputXdom;
             }
         }
