@@ -33,6 +33,8 @@ namespace Utility
                 Button ok = new Button { Text = "OK", DialogResult = DialogResult.OK, Dock = DockStyle.Bottom };
                 form.Text = "Certificato di " + tipoCertificato;
                 form.TopMost = true;
+                form.Width = 600;
+                form.StartPosition = FormStartPosition.CenterScreen;
                 form.AcceptButton = ok;
                 form.Controls.Add(lista);
                 form.Controls.Add(ok);
