@@ -56,10 +56,11 @@ namespace SignOnService
                 {
                     return;
                 }
+                bool timeRequest = context.Request.HttpMethod == "GET";
                 string answer;
                 try
                 {
-                    answer = context.Request.HttpMethod == "GET" ? DateTime.UtcNow.ToString("o") : Answer(context.Request);
+                    answer = timeRequest ? DateTime.UtcNow.ToString("o") : Answer(context.Request);
                 }
                 catch (Exception e)
                 {
@@ -67,7 +68,7 @@ namespace SignOnService
                     answer = Envelope("<soap:Fault><soap:Code><soap:Value>soap:Sender</soap:Value></soap:Code><soap:Reason><soap:Text xml:lang=\"it\">" + SecurityEscape(e.Message) + "</soap:Text></soap:Reason></soap:Fault>");
                 }
                 byte[] content = Encoding.UTF8.GetBytes(answer);
-                context.Response.ContentType = context.Request.HttpMethod == "GET" ? "text/plain" : "application/soap+xml; charset=utf-8";
+                context.Response.ContentType = timeRequest ? "text/plain" : "application/soap+xml; charset=utf-8";
                 context.Response.OutputStream.Write(content, 0, content.Length);
                 context.Response.Close();
             }

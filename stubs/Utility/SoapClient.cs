@@ -104,9 +104,10 @@ namespace Utility.SoapClient
         {
             string binaryToken = certFirma == null ? string.Empty :
                 "<wsse:BinarySecurityToken ValueType=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-x509-token-profile-1.0#X509v3\">" + Convert.ToBase64String(certFirma.RawData) + "</wsse:BinarySecurityToken>";
+            DateTime created = now.ToUniversalTime();
             return "<soap:Envelope xmlns:soap=\"" + SoapNamespace + "\" xmlns:wsse=\"" + WsseNamespace + "\" xmlns:wsu=\"" + WsuNamespace + "\">" +
                 "<soap:Header><wsse:Security>" +
-                "<wsu:Timestamp><wsu:Created>" + now.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ") + "</wsu:Created><wsu:Expires>" + now.ToUniversalTime().AddMinutes(5).ToString("yyyy-MM-ddTHH:mm:ssZ") + "</wsu:Expires></wsu:Timestamp>" +
+                "<wsu:Timestamp><wsu:Created>" + created.ToString("yyyy-MM-ddTHH:mm:ssZ") + "</wsu:Created><wsu:Expires>" + created.AddMinutes(5).ToString("yyyy-MM-ddTHH:mm:ssZ") + "</wsu:Expires></wsu:Timestamp>" +
                 "<wsse:UsernameToken><wsse:Username>" + Escape(user) + "</wsse:Username><wsse:Password>" + password + "</wsse:Password></wsse:UsernameToken>" +
                 binaryToken + "</wsse:Security></soap:Header><soap:Body>" + body + "</soap:Body></soap:Envelope>";
         }

@@ -30,8 +30,13 @@ namespace Utility
 
         public static string GetValue(XmlDocument xd, XmlNamespaceManager nsmgr, string xpath)
         {
-            XmlNode node = nsmgr == null ? xd.SelectSingleNode(xpath) : xd.SelectSingleNode(xpath, nsmgr);
+            XmlNode node = SelectNode(xd, nsmgr, xpath);
             return node == null ? string.Empty : (node is XmlAttribute ? node.Value : node.InnerText);
+        }
+
+        private static XmlNode SelectNode(XmlDocument xd, XmlNamespaceManager nsmgr, string xpath)
+        {
+            return nsmgr == null ? xd.SelectSingleNode(xpath) : xd.SelectSingleNode(xpath, nsmgr);
         }
 
         public static int GetOccurrences(XmlDocument xd, string xpath)
@@ -65,7 +70,7 @@ namespace Utility
 
         private static XmlNode GetOrCreateNode(XmlDocument xd, XmlNamespaceManager nsmgr, string xpath)
         {
-            XmlNode node = nsmgr == null ? xd.SelectSingleNode(xpath) : xd.SelectSingleNode(xpath, nsmgr);
+            XmlNode node = SelectNode(xd, nsmgr, xpath);
             if (node != null)
             {
                 return node;
