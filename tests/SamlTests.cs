@@ -159,13 +159,15 @@ namespace DAO_BASE.Tests
         }
 
         [Fact]
-        public void TokenCache_KeptPerNameAndFiscalCode()
+        public void TokenCache_KeptPerNameAndFiscalCodeUntilExpiry()
         {
             var tokens = ManagerProxy.getInstance().TokenManager;
-            tokens.PutToken("t1", "nome", "CF1", DateTime.Now);
+            tokens.PutToken("t1", "nome", "CF1", DateTime.Now.AddMinutes(5));
             Assert.Equal("t1", tokens.GetToken<string>("nome", "CF1"));
             Assert.Null(tokens.GetToken<string>("nome", "CF2"));
             Assert.True(tokens.RemoveToken("nome", "CF1"));
+            Assert.Null(tokens.GetToken<string>("nome", "CF1"));
+            tokens.PutToken("t2", "nome", "CF1", DateTime.Now.AddSeconds(-1));
             Assert.Null(tokens.GetToken<string>("nome", "CF1"));
         }
     }

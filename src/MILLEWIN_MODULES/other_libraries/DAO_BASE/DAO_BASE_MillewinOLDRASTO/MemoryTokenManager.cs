@@ -7,13 +7,14 @@ namespace DAO_BASE
     public class MemoryTokenManager : ITokenManager
     {
         private Dictionary<string, object> tokensMap = new Dictionary<string, object>();
+        private Dictionary<string, DateTime> expiresMap = new Dictionary<string, DateTime>();
 
         public T GetToken<T>(string tokenName, string cf)
         {
             T token = default(T);
 
             string key = tokenName + "_" + cf;
-            if (tokensMap.ContainsKey(key))
+            if (tokensMap.ContainsKey(key) && DateTime.Now < expiresMap[key])
             {
                 token = (T)tokensMap[key];
             }
@@ -31,6 +32,7 @@ namespace DAO_BASE
             }
 
             tokensMap.Add(key, token);
+            expiresMap[key] = Expires;
 
             return true;
         }
