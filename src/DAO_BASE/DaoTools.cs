@@ -113,29 +113,29 @@ namespace DAO.Sylenor
                 }
                 else
                 {
-                    string toolbarPlatformProvidedDisplayOptionYes = "PRINT";
-                    string toolbarPlatformProvidedDisplayOptionNo = "VIEW";
-                    string stylesheetNamingConventionSeparatorBase = "_";
-                    string stylesheetNamingConventionSeparatorYes = stylesheetNamingConventionSeparatorBase + toolbarPlatformProvidedDisplayOptionYes;
-                    string stylesheetNamingConventionSeparatorNo = stylesheetNamingConventionSeparatorBase + toolbarPlatformProvidedDisplayOptionNo;
+                    string modalitaStampa = "PRINT";
+                    string modalitaVisualizzazione = "VIEW";
+                    string separatoreSuffisso = "_";
+                    string suffissoStampa = separatoreSuffisso + modalitaStampa;
+                    string suffissoVisualizzazione = separatoreSuffisso + modalitaVisualizzazione;
                     if (servizio == "SATPE")
                     {
-                        string classCodeForDispensingInvoiceNeeded = Utility.Tools.GetValue(xmlEndDoc, "/*/*[local-name()='code']/@code");
-                        stylesheetNamingConventionSeparatorYes = stylesheetNamingConventionSeparatorBase + classCodeForDispensingInvoiceNeeded + stylesheetNamingConventionSeparatorYes;
-                        stylesheetNamingConventionSeparatorNo = stylesheetNamingConventionSeparatorBase + classCodeForDispensingInvoiceNeeded + stylesheetNamingConventionSeparatorNo;
+                        string idTypeCode = Utility.Tools.GetValue(xmlEndDoc, "/*/*[local-name()='code']/@code");
+                        suffissoStampa = separatoreSuffisso + idTypeCode + suffissoStampa;
+                        suffissoVisualizzazione = separatoreSuffisso + idTypeCode + suffissoVisualizzazione;
                     }
 
-                    string XslFileSiciliaPrintMode = GetXsltPerCda(idProgetto, servizio, stylesheetNamingConventionSeparatorYes);
+                    string XslFileSiciliaPrintMode = GetXsltPerCda(idProgetto, servizio, suffissoStampa);
                     if (!string.IsNullOrEmpty(XslFileSiciliaPrintMode))
                     {
-                        XmlProcessingInstruction xsl = xmlEndDoc.CreateProcessingInstruction("xml-stylesheet", "type=\"text/xsl\" href=\"" + XslFileSiciliaPrintMode + $"\" title=\"{toolbarPlatformProvidedDisplayOptionYes}\"");
+                        XmlProcessingInstruction xsl = xmlEndDoc.CreateProcessingInstruction("xml-stylesheet", "type=\"text/xsl\" href=\"" + XslFileSiciliaPrintMode + $"\" title=\"{modalitaStampa}\"");
                         xmlEndDoc.InsertBefore(xsl, xmlEndDoc.DocumentElement);
                     }
 
-                    string XslFileSiciliaViewMode = GetXsltPerCda(idProgetto, servizio, stylesheetNamingConventionSeparatorNo);
+                    string XslFileSiciliaViewMode = GetXsltPerCda(idProgetto, servizio, suffissoVisualizzazione);
                     if (!string.IsNullOrEmpty(XslFileSiciliaViewMode))
                     {
-                        XmlProcessingInstruction xsl = xmlEndDoc.CreateProcessingInstruction("xml-stylesheet", "type=\"text/xsl\" href=\"" + XslFileSiciliaViewMode + $"\" title=\"{toolbarPlatformProvidedDisplayOptionNo}\"");
+                        XmlProcessingInstruction xsl = xmlEndDoc.CreateProcessingInstruction("xml-stylesheet", "type=\"text/xsl\" href=\"" + XslFileSiciliaViewMode + $"\" title=\"{modalitaVisualizzazione}\"");
                         xmlEndDoc.InsertBefore(xsl, xmlEndDoc.DocumentElement);
                     }
                 }
