@@ -958,8 +958,8 @@ namespace DAO.Sylenor
         public static Beans.Credenziali GetCredenziali(string projectId, string codiceFiscaleIntestatario, bool isPinRequired, Millennium.Millewin.Contract.IMillewin millewin)
         {
             Beans.Credenziali credenziali = new Beans.Credenziali();
-            string IdMwPercPuntoDiChiamataPresenteSubitoSotto = (codiceFiscaleIntestatario == millewin.User.CodiceFiscale) ? string.Empty : codiceFiscaleIntestatario;
-            string tipoDatoSalvato = (string.IsNullOrEmpty(IdMwPercPuntoDiChiamataPresenteSubitoSotto) ? string.Empty : IdMwPercPuntoDiChiamataPresenteSubitoSotto + "_") + projectId;
+            string cfAltroIntestatario = (codiceFiscaleIntestatario == millewin.User.CodiceFiscale) ? string.Empty : codiceFiscaleIntestatario;
+            string tipoDatoSalvato = (string.IsNullOrEmpty(cfAltroIntestatario) ? string.Empty : cfAltroIntestatario + "_") + projectId;
             credenziali.Username = millewin.GetOpzione(Beans.TipoOpzione.Amministrazione, tipoDatoSalvato + "_uid");
             credenziali.Password = millewin.GetOpzione(Beans.TipoOpzione.Amministrazione, tipoDatoSalvato + "_pwd");
             if (isPinRequired)
@@ -980,17 +980,17 @@ namespace DAO.Sylenor
         }
         public static Beans.Credenziali SetCredenziali(string projectId, string codiceFiscaleIntestatario, Beans.Credenziali credenziali, Millennium.Millewin.Contract.IMillewin millewin)
         {
-            string IdMwPercPuntoDiChiamataPresenteSubitoSotto = (codiceFiscaleIntestatario == millewin.User.CodiceFiscale) ? string.Empty : codiceFiscaleIntestatario;
-            string tipoDatoSalvato = (string.IsNullOrEmpty(IdMwPercPuntoDiChiamataPresenteSubitoSotto) ? string.Empty : IdMwPercPuntoDiChiamataPresenteSubitoSotto + "_") + projectId;
+            string cfAltroIntestatario = (codiceFiscaleIntestatario == millewin.User.CodiceFiscale) ? string.Empty : codiceFiscaleIntestatario;
+            string tipoDatoSalvato = (string.IsNullOrEmpty(cfAltroIntestatario) ? string.Empty : cfAltroIntestatario + "_") + projectId;
             string usernameInput = credenziali != null ? credenziali.Username : string.Empty;
             string passwordInput = credenziali != null ? credenziali.Password : string.Empty;
-            string hconsrvicePasswordInput = credenziali != null ? credenziali.Pincode : string.Empty;
+            string pincodeInput = credenziali != null ? credenziali.Pincode : string.Empty;
 
             millewin.SetOpzione(Beans.TipoOpzione.Amministrazione, tipoDatoSalvato+ "_uid", usernameInput);
             millewin.SetOpzione(Beans.TipoOpzione.Amministrazione, tipoDatoSalvato + "_pwd", passwordInput);
-            if (!string.IsNullOrEmpty(hconsrvicePasswordInput))
+            if (!string.IsNullOrEmpty(pincodeInput))
             {
-                millewin.SetOpzione(Beans.TipoOpzione.Amministrazione, tipoDatoSalvato + "_pin", hconsrvicePasswordInput);
+                millewin.SetOpzione(Beans.TipoOpzione.Amministrazione, tipoDatoSalvato + "_pin", pincodeInput);
             }
             return credenziali;
         }
