@@ -173,15 +173,17 @@ namespace DAO.Sylenor
                 toolsLogger.Error($"{MethodBase.GetCurrentMethod().Name}: tipo servizio ({servizio}) non previsto");
                 throw new Exception("tipo servizio (" + servizio + ") non previsto");
             }
-            RegistryKey Myreg = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Millennium-Teltaza\mw_gate", false);
-            try
+            using (RegistryKey Myreg = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Millennium-Teltaza\mw_gate", false))
             {
-                XslPath = Myreg.GetValue(idProgetto + "_xsl_path_" + tipoServizio + suffisso).ToString().ToLower();
-            }
-            catch (Exception)
-            {
-                toolsLogger.Error($"{MethodBase.GetCurrentMethod().Name}: eccezione");
-                throw new Exception("errore di configurazione: xslt (" + idProgetto + "_xsl_path_" + tipoServizio + ") non trovato nei registri");
+                try
+                {
+                    XslPath = Myreg.GetValue(idProgetto + "_xsl_path_" + tipoServizio + suffisso).ToString().ToLower();
+                }
+                catch (Exception)
+                {
+                    toolsLogger.Error($"{MethodBase.GetCurrentMethod().Name}: eccezione");
+                    throw new Exception("errore di configurazione: xslt (" + idProgetto + "_xsl_path_" + tipoServizio + ") non trovato nei registri");
+                }
             }
             return XslPath;
         }
@@ -1400,20 +1402,22 @@ namespace DAO.Sylenor
             {
                 try
                 {
-                    RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Millennium-Teltaza\VERSIONI", false);
-                    if (key == null)
+                    using (RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Millennium-Teltaza\VERSIONI", false))
                     {
-                        return "";
+                        if (key == null)
+                        {
+                            return "";
+                        }
+                        string PatchMW = key.GetValue("Patch_MW").ToString();
+                        string SetupMW = key.GetValue("Setup_MW").ToString();
+                        setupVersion = "Setup: " + SetupMW + " - Patch: " + PatchMW;
                     }
-                    string PatchMW = key.GetValue("Patch_MW").ToString();
-                    string SetupMW = key.GetValue("Setup_MW").ToString();
-                    return "Setup: " + SetupMW + " - Patch: " + PatchMW;
                 }
                 catch (Exception)
                 {
                 }
             }
-            return "";
+            return setupVersion;
         }
         public static XmlDocument XsltTransform(XmlDocument inputXdom, string xsltRelFileName)
         {
