@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Runtime.Serialization.Formatters.Binary;
 using System.Text;
 using System.Xml;
 using Beans;
@@ -82,7 +84,14 @@ namespace DAO_BASE.Tests
         [Fact]
         public void CdaVeneto_DeletedAndFreeTextPrescriptionsAreRefused()
         {
-            Assert.Throws<CDACommonDataException>(() => DaoTools.GetCdaVeneto(Parametri("050A01234567890"), "VENETO", millewin));
+            CDACommonDataException cancellata = Assert.Throws<CDACommonDataException>(() => DaoTools.GetCdaVeneto(Parametri("050A01234567890"), "VENETO", millewin));
+            using (MemoryStream stream = new MemoryStream())
+            {
+                BinaryFormatter formatter = new BinaryFormatter();
+                formatter.Serialize(stream, cancellata);
+                stream.Position = 0;
+                Assert.Equal(cancellata.Message, ((CDACommonDataException)formatter.Deserialize(stream)).Message);
+            }
 
             millewin.AddImpegnativa(IdPaziente, IdImpegnativa, Prescrizione("<testo_libero>riposo</testo_libero>"));
             Assert.Throws<CDACommonDataException>(() => DaoTools.GetCdaVeneto(Parametri("050A01234567890", "false"), "VENETO", millewin));

@@ -23,6 +23,7 @@ namespace DAO.Sylenor
         protected CDACommonDataException(
             SerializationInfo info,
             StreamingContext context)
+            : base(info, context)
         {
         }
     }
