@@ -93,6 +93,8 @@ namespace DAO_BASE.Tests
             DaoTools.SetCredenziali(Progetto, titolare.CodiceFiscale, new Credenziali { Username = "rossi", Password = "" }, millewin);
             Assert.Equal("Password vuota", Assert.Throws<Exception>(() => Token()).Message);
 
+            SetRegistry(@"mw_gate\" + Progetto, "cert_file", @"SOGEI\altro.cer");
+            Assert.Contains(@"certificato non trovato (""SOGEI\altro.cer"")", Assert.Throws<Exception>(() => Token()).Message);
             File.Delete(Path.Combine(Base, @"SOGEI\cert.cer"));
             Assert.StartsWith("AUTENTICAZIONE FALLITA", Assert.Throws<Exception>(() => Token()).Message);
         }

@@ -217,6 +217,10 @@ namespace DAO_BASE
                 {
                     if (!string.IsNullOrEmpty(tmp = (string)regvalues["cert_file"]))
                         retValue.CertificateToEncryptPassword = DAO.Sylenor.ManagerProxy.getInstance().CertManager.getResourceForAsl(tmp, codiceRegione, codiceAsl);
+                    if (retValue.CertificateToEncryptPassword == null)
+                    {
+                        throw new Exception(@"AUTENTICAZIONE FALLITA: certificato non trovato (""" + tmp + @"""), impossibile effettuare la richiesta del token SAML");
+                    }
                 }
 
                 Log(MethodBase.GetCurrentMethod().Name, "Cert Serial number " + retValue.CertificateToEncryptPassword.SerialNumber, ErrorLevelTypes.Info, _delegateLog);
@@ -359,8 +363,8 @@ namespace DAO_BASE
                     certificatoFirma = CertificateManager.GetCertificateWithGui(enTipoCertificato.Firma);
                     if (certificatoFirma != null && !String.IsNullOrEmpty(certificatoFirma.SerialNumber))
                     {
-                        Directory.CreateDirectory(@"PDS\" + projectId + @"\");
-                        File.WriteAllText(@"PDS\" + projectId + @"\_aut.tmp", certificatoFirma.SerialNumber);
+                        Directory.CreateDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PDS\\" + projectId));
+                        File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Path.Combine("PDS\\" + projectId, "_aut.tmp")), certificatoFirma.SerialNumber);
                     }
                 }
 
