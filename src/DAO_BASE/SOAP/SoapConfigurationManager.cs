@@ -338,10 +338,10 @@ namespace DAO_BASE
         {
             X509Certificate2 certificatoFirma = null;
             string strCert = string.Empty;
+            string cert_path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Path.Combine("PDS\\" + projectId, "_aut.tmp"));
 
             try
             {
-                string cert_path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Path.Combine("PDS\\" + projectId, "_aut.tmp"));
                 FileInfo certFile = new FileInfo(cert_path);
 
                 if (certFile.Exists)
@@ -363,8 +363,8 @@ namespace DAO_BASE
                     certificatoFirma = CertificateManager.GetCertificateWithGui(enTipoCertificato.Firma);
                     if (certificatoFirma != null && !String.IsNullOrEmpty(certificatoFirma.SerialNumber))
                     {
-                        Directory.CreateDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PDS\\" + projectId));
-                        File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Path.Combine("PDS\\" + projectId, "_aut.tmp")), certificatoFirma.SerialNumber);
+                        Directory.CreateDirectory(Path.GetDirectoryName(cert_path));
+                        File.WriteAllText(cert_path, certificatoFirma.SerialNumber);
                     }
                 }
 
